@@ -113,7 +113,7 @@ namespace Melrivik.AutoUpdater
 
             //先将自己复制到临时目录
             //组装临时目录
-            string tempFile = dicName.Substring(0, dicName.LastIndexOf("\\"));
+            string tempFile = dicName.Substring(0, dicName.LastIndexOf(Path.DirectorySeparatorChar));
             tempFile = Path.Combine(Path.Combine(tempFile), "Update");
             if (!Directory.Exists(tempFile))
             {
