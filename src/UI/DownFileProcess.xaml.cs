@@ -16,7 +16,6 @@ namespace Melrivik.AutoUpdater.UI
     {
         string callExeName;
         string dicName;
-        string downloadUrl;
         string zipFile;
 
         /// <summary>
@@ -27,8 +26,8 @@ namespace Melrivik.AutoUpdater.UI
             InitializeComponent();
             this.callExeName = Decode(currentCallExeName);
             this.dicName = Decode(dicName);
-            this.downloadUrl = Decode(downloadUrl);
-            this.zipFile = Path.Combine(Decode(tempPath), Path.GetFileName(new Uri(this.downloadUrl).LocalPath));
+            Uri packageUri = new Uri(Decode(downloadUrl));
+            this.zipFile = Path.Combine(Decode(tempPath), Path.GetFileName(packageUri.LocalPath));
             this.txtAppName.Text = Decode(updateAppName);
             this.txtVersion.Text = "版本：" + Decode(version);
             this.txtDesc.Text = Decode(desc);
@@ -38,7 +37,7 @@ namespace Melrivik.AutoUpdater.UI
                 WebClient client = new WebClient();
                 client.DownloadProgressChanged += (sender, e) => this.progressBar.Value = e.ProgressPercentage;
                 client.DownloadFileCompleted += new AsyncCompletedEventHandler(client_DownloadFileCompleted);
-                client.DownloadFileAsync(new Uri(this.downloadUrl), this.zipFile);
+                client.DownloadFileAsync(packageUri, this.zipFile);
             });
         }
 
