@@ -31,8 +31,9 @@ namespace Melrivik.AutoUpdater
                      app.Run(processWindow);
                  }
              }
-             catch (Exception)
+             catch (Exception ex)
              {
+                 MessageBox.Show("更新失败：" + ex.Message);
              }
             
         }

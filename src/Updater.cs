@@ -140,8 +140,8 @@ namespace Melrivik.AutoUpdater
                 + Convert.ToBase64String(Encoding.UTF8.GetBytes(dicName)) + " "
                 + Convert.ToBase64String(Encoding.UTF8.GetBytes(updateInfo.AppName)) + " "
                 + Convert.ToBase64String(Encoding.UTF8.GetBytes(updateInfo.Version.ToString())) + " "
-                + (string.IsNullOrEmpty(updateInfo.Desc) ? "" : Convert.ToBase64String(Encoding.UTF8.GetBytes(updateInfo.Desc)) + " "
-                + Convert.ToBase64String(Encoding.UTF8.GetBytes(updateInfo.DownloadUrl.ToString())));
+                + (string.IsNullOrEmpty(updateInfo.Desc) ? "\"\"" : Convert.ToBase64String(Encoding.UTF8.GetBytes(updateInfo.Desc))) + " "
+                + Convert.ToBase64String(Encoding.UTF8.GetBytes(updateInfo.DownloadUrl.ToString()));
             Process.Start(_processStartInfo);
         }
     }

@@ -106,7 +106,7 @@ namespace Melrivik.AutoUpdater
 
                 rs.Write(buffer, 0, bytesRead);
 
-                if (bw.CancellationPending) { fs.Close(); return ""; }
+                if (bw.CancellationPending) { fs.Close(); wr.Abort(); return ""; }
             }
 
 
@@ -121,6 +121,7 @@ namespace Melrivik.AutoUpdater
                 Stream st = ws.GetResponseStream();
                 StreamReader sw = new StreamReader(st);
                 result = sw.ReadToEnd();
+                ws.Close();
             }
             catch (Exception)
             {
