@@ -31,10 +31,10 @@ namespace Melrivik.AutoUpdater
         public static void CheckUpdateStatus(int currentReleaseNo)
         {
             Instance.currentReleaseNo = currentReleaseNo;
-            initBackgoundWorker();
+            initBackgroundWorker();
         }
 
-        private static void initBackgoundWorker()
+        private static void initBackgroundWorker()
         {
             BackgroundWorker worker = new BackgroundWorker();
             string url = Constants.CHECKNEWESTVERSION;
@@ -57,10 +57,10 @@ namespace Melrivik.AutoUpdater
         {
             if (!string.IsNullOrWhiteSpace(result))
             {
-                Newtonsoft.Json.Linq.JObject companyJson = Newtonsoft.Json.Linq.JObject.Parse(result);
+                Newtonsoft.Json.Linq.JObject responseJson = Newtonsoft.Json.Linq.JObject.Parse(result);
 
-                object code = companyJson["code"];
-                Newtonsoft.Json.Linq.JToken data = companyJson["data"];
+                object code = responseJson["code"];
+                Newtonsoft.Json.Linq.JToken data = responseJson["data"];
                 if ("0".Equals(code.ToString()) && data.ToString().Contains("d_release_no"))
                 {
                     UpdateInfo updateInfo = new UpdateInfo();
@@ -113,36 +113,36 @@ namespace Melrivik.AutoUpdater
 
             //先将自己复制到临时目录
             //组装临时目录
-            string tempFile = dicName.Substring(0, dicName.LastIndexOf(Path.DirectorySeparatorChar));
-            tempFile = Path.Combine(Path.Combine(tempFile), "Update");
-            if (!Directory.Exists(tempFile))
+            string tempPath = dicName.Substring(0, dicName.LastIndexOf(Path.DirectorySeparatorChar));
+            tempPath = Path.Combine(Path.Combine(tempPath), "Update");
+            if (!Directory.Exists(tempPath))
             {
-                Directory.CreateDirectory(tempFile);
+                Directory.CreateDirectory(tempPath);
             }
-            tempFile = Path.Combine(tempFile, updateInfo.MD5.ToString());
-            if (!Directory.Exists(tempFile))
+            tempPath = Path.Combine(tempPath, updateInfo.MD5.ToString());
+            if (!Directory.Exists(tempPath))
             {
-                Directory.CreateDirectory(tempFile);
+                Directory.CreateDirectory(tempPath);
             }
 
             string sourceFile = Path.Combine(dicName, "AutoUpdater.exe");
-            string destFile = Path.Combine(tempFile, "AutoUpdater.exe");
+            string destFile = Path.Combine(tempPath, "AutoUpdater.exe");
             File.Copy(sourceFile, destFile, true);
 
             //启动隔壳程序准备更新
-            ProcessStartInfo _processStartInfo = new ProcessStartInfo(destFile);
-            _processStartInfo.UseShellExecute = false;
-            _processStartInfo.WorkingDirectory = destFile.Substring(0, destFile.LastIndexOf((System.IO.Path.DirectorySeparatorChar)));
+            ProcessStartInfo processStartInfo = new ProcessStartInfo(destFile);
+            processStartInfo.UseShellExecute = false;
+            processStartInfo.WorkingDirectory = destFile.Substring(0, destFile.LastIndexOf((System.IO.Path.DirectorySeparatorChar)));
             updateInfo.Desc = updateInfo.Desc;
-            _processStartInfo.Arguments = "update" + " "
+            processStartInfo.Arguments = "update" + " "
                 + Convert.ToBase64String(Encoding.UTF8.GetBytes(CallExeName)) + " "
-                + Convert.ToBase64String(Encoding.UTF8.GetBytes(tempFile)) + " "
+                + Convert.ToBase64String(Encoding.UTF8.GetBytes(tempPath)) + " "
                 + Convert.ToBase64String(Encoding.UTF8.GetBytes(dicName)) + " "
                 + Convert.ToBase64String(Encoding.UTF8.GetBytes(updateInfo.AppName)) + " "
                 + Convert.ToBase64String(Encoding.UTF8.GetBytes(updateInfo.Version.ToString())) + " "
                 + (string.IsNullOrEmpty(updateInfo.Desc) ? "\"\"" : Convert.ToBase64String(Encoding.UTF8.GetBytes(updateInfo.Desc))) + " "
                 + Convert.ToBase64String(Encoding.UTF8.GetBytes(updateInfo.DownloadUrl.ToString()));
-            Process.Start(_processStartInfo);
+            Process.Start(processStartInfo);
         }
     }
 }
