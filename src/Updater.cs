@@ -114,7 +114,7 @@ namespace Melrivik.AutoUpdater
             //先将自己复制到临时目录
             //组装临时目录
             string tempPath = dicName.Substring(0, dicName.LastIndexOf(Path.DirectorySeparatorChar));
-            tempPath = Path.Combine(Path.Combine(tempPath), "Update");
+            tempPath = Path.Combine(tempPath, "Update");
             if (!Directory.Exists(tempPath))
             {
                 Directory.CreateDirectory(tempPath);
@@ -132,16 +132,16 @@ namespace Melrivik.AutoUpdater
             //启动隔壳程序准备更新
             ProcessStartInfo processStartInfo = new ProcessStartInfo(destFile);
             processStartInfo.UseShellExecute = false;
-            processStartInfo.WorkingDirectory = destFile.Substring(0, destFile.LastIndexOf((System.IO.Path.DirectorySeparatorChar)));
+            processStartInfo.WorkingDirectory = destFile.Substring(0, destFile.LastIndexOf(Path.DirectorySeparatorChar));
             updateInfo.Desc = updateInfo.Desc;
             processStartInfo.Arguments = "update" + " "
                 + Convert.ToBase64String(Encoding.UTF8.GetBytes(CallExeName)) + " "
                 + Convert.ToBase64String(Encoding.UTF8.GetBytes(tempPath)) + " "
                 + Convert.ToBase64String(Encoding.UTF8.GetBytes(dicName)) + " "
                 + Convert.ToBase64String(Encoding.UTF8.GetBytes(updateInfo.AppName)) + " "
-                + Convert.ToBase64String(Encoding.UTF8.GetBytes(updateInfo.Version.ToString())) + " "
+                + Convert.ToBase64String(Encoding.UTF8.GetBytes(updateInfo.Version)) + " "
                 + (string.IsNullOrEmpty(updateInfo.Desc) ? "\"\"" : Convert.ToBase64String(Encoding.UTF8.GetBytes(updateInfo.Desc))) + " "
-                + Convert.ToBase64String(Encoding.UTF8.GetBytes(updateInfo.DownloadUrl.ToString()));
+                + Convert.ToBase64String(Encoding.UTF8.GetBytes(updateInfo.DownloadUrl));
             Process.Start(processStartInfo);
         }
     }
