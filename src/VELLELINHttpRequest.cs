@@ -17,9 +17,7 @@ namespace Melrivik.AutoUpdater
             HttpWebRequest httpReq = (HttpWebRequest)WebRequest.Create(url);
             Encoding encoding = Encoding.UTF8;
 
-            string data = strPostData;
-
-            byte[] bytes = Encoding.ASCII.GetBytes(data);
+            byte[] bytes = Encoding.ASCII.GetBytes(strPostData);
             string result = string.Empty;
 
             httpReq.Method = "POST";
@@ -36,7 +34,7 @@ namespace Melrivik.AutoUpdater
             {
                 using (StreamReader readStream = new StreamReader((rsp.GetResponseStream()), encoding))
                 {
-                    result = readStream.ReadToEnd().ToString();
+                    result = readStream.ReadToEnd();
                 }
             }
             return result;
