@@ -64,8 +64,8 @@ namespace Melrivik.AutoUpdater
             string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: application/octet-stream\r\n\r\n";
             string header = string.Format(headerTemplate, paramName, file);
             byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(header);
-            byte[] boundarebytesend = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
-            wr.ContentLength = fs.Length + headerbytes.Length + boundarybytes.Length + boundarebytesend.Length;
+            byte[] endboundarybytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
+            wr.ContentLength = fs.Length + headerbytes.Length + boundarybytes.Length + endboundarybytes.Length;
             foreach (string key in nvc.Keys)
             {
                 wr.ContentLength += boundarybytes.Length;
@@ -109,7 +109,7 @@ namespace Melrivik.AutoUpdater
 
 
             fs.Close();
-            rs.Write(boundarebytesend, 0, boundarebytesend.Length);
+            rs.Write(endboundarybytes, 0, endboundarybytes.Length);
             rs.Close();
             WebResponse ws = null;
 
@@ -117,8 +117,8 @@ namespace Melrivik.AutoUpdater
             {
                 ws = wr.GetResponse();
                 Stream st = ws.GetResponseStream();
-                StreamReader sw = new StreamReader(st);
-                result = sw.ReadToEnd();
+                StreamReader reader = new StreamReader(st);
+                result = reader.ReadToEnd();
                 ws.Close();
             }
             catch (Exception)
