@@ -53,7 +53,7 @@ namespace Melrivik.AutoUpdater.UI
                 this.txtStatus.Text = "下载失败：" + e.Error.Message;
                 return;
             }
-            this.progressBar.Value = 100;
+            this.progressBar.Value = this.progressBar.Maximum;
             this.txtStatus.Text = "下载完成";
 
             AlertWin alert = new AlertWin("更新已下载，是否关闭正在运行的程序并立即更新？")
